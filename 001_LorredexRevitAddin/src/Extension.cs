@@ -18,16 +18,15 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using System.Collections.Generic;
 using Lorredex.Revit.Models;
+using Lorredex.Revit.Models.ApiModels;
 using Lorredex.Revit.Addin.Commands;
 using Lorredex.Revit.Addin.Dialogs;
 using System.Windows.Controls;
 using UICore = System.Windows.Controls.UserControl;
-using WinControl = Informaxyz.Common.IpcBrowser.Webview2.Controller.WinControl;
 using Lorredex.Revit.Addin.Tasks;
 using System.Windows.Threading;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Lorredex.Revit.EventHandlers;
 using Lorredex.Revit.Implementations;
 using Lorredex.Revit.Addin.Implementations;
 using Microsoft.Extensions.DependencyInjection;
@@ -274,10 +273,10 @@ namespace Lorredex.Revit.Addin
 
         private string GetResourcePath(string resourceName)
         {
-            // CodeBase is a file URI, so the combined string is still a URI; LocalPath turns it
-            // back into a file path, namely the assembly's folder plus Resources and the file
+            // Location is the assembly's file path; the Uri round trip and LocalPath give
+            // the assembly's folder plus Resources and the file
             // name.
-            return new Uri(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase),
+            return new Uri(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
                                         "Resources",
                                         resourceName)).LocalPath;
         }

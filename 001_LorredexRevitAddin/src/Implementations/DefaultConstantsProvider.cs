@@ -5,7 +5,6 @@
  */
 using System;
 using System.IO;
-using Utils = Lorredex.Revit.Models.Utils;
 using Lorredex.Revit.Models;
 
 namespace Lorredex.Revit.Addin.Implementations

@@ -10,7 +10,6 @@ using System;
 using System.Linq;
 using Lorredex.Revit.Implementations;
 using Lorredex.Revit.Addin.Implementations;
-using Lorredex.Revit.Models.IpcModels;
 using Newtonsoft.Json;
 
 namespace Lorredex.Revit.Addin.Tasks

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Lorredex.Revit.Implementations;
 using Lorredex.Revit.Models;
 using Lorredex.Revit.Models.ApiModels;
-using Lorredex.Revit.Models.IpcModels;
 using System;
 
 namespace Lorredex.Revit.Addin.Tasks
