@@ -273,9 +273,8 @@ namespace Lorredex.Revit.Addin
 
         private string GetResourcePath(string resourceName)
         {
-            // Location is the assembly's file path; the Uri round trip and LocalPath give
-            // the assembly's folder plus Resources and the file
-            // name.
+            // Location is the assembly's file path; the Uri round trip and LocalPath give the
+            // assembly's folder plus Resources and the file name.
             return new Uri(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
                                         "Resources",
                                         resourceName)).LocalPath;

@@ -63,14 +63,13 @@ namespace Lorredex.Revit.Addin.Tests
             }
         }
 
-        private string OpenModel(string title, string areaMaterial = "Lorredex - Walls - Outer - Brick - Area")
+        private void OpenModel(string title)
         {
             string path = Path.Combine(Path.GetTempPath(), title + ".json");
             File.WriteAllText(path, ("{'title':'" + title + "','materials':['Concrete'],'elements':[" +
-                "{'name':'Wall 1','materials':{'" + areaMaterial + "':{'area':12.5,'volume':3},'Lorredex - Screed - Volume':{'area':40,'volume':2}}}," +
-                "{'name':'Wall 2','materials':{'" + areaMaterial + "':{'area':7.5,'volume':1}}}]}").Replace('\'', '"'));
+                "{'name':'Wall 1','materials':{'Lorredex - Walls - Outer - Brick - Area':{'area':12.5,'volume':3},'Lorredex - Screed - Volume':{'area':40,'volume':2}}}," +
+                "{'name':'Wall 2','materials':{'Lorredex - Walls - Outer - Brick - Area':{'area':7.5,'volume':1}}}]}").Replace('\'', '"'));
             Run("open " + path);
-            return path;
         }
 
         private Document Document(string title) => host.Application.Documents.Cast<Document>().First(d => d.Title == title);
