@@ -217,6 +217,15 @@ namespace Autodesk.Revit.DB
             return material.Id;
         }
 
+        /// <summary>A copy under a new name, with this material's colour and extensible storage.</summary>
+        public Material Duplicate(string name)
+        {
+            var copy = (Material)Document.GetElement(Create(Document, name));
+            copy.color = color;
+            foreach (var pair in Entities) copy.Entities.Add(pair.Key, pair.Value.Copy());
+            return copy;
+        }
+
         internal override object[] Save() => base.Save().Concat(new object[] { color }).ToArray();
 
         internal override void Restore(object[] state)

@@ -184,9 +184,15 @@ namespace Lorredex.Revit.Addin.Tests
             Run("click Lorredex", "page " + SyncBrick);
             WaitForAction("Materials synced");
             Assert.Equal(new[] { "Concrete #808080", "Lorredex - Screed - Volume #ababab", "Lorredex - Walls - Outer - Brick - Area #12ab34" }, Materials("House"));
+            using (var transaction = new Transaction(Document("House")))
+            {
+                transaction.Start("Duplicate");
+                new FilteredElementCollector(Document("House")).OfClass(typeof(Material)).Cast<Material>().First(m => m.Name.Contains("Brick")).Duplicate("Brick copy");
+                transaction.Commit();
+            }
 
             Run("page {'type':'SYNC_ALL_QUANTITY_DERIVATIVE_SYSTEMS','payload':{'systems':[{'quantityUnitsById':{'u1':{'id':'u1','name':'Other','quantityType':'Area','colorHex':'#000000'}}}]}}");
-            Assert.Equal(new[] { "Concrete #808080", "Lorredex - Walls - Outer - Brick - Area #12ab34" }, Materials("House"));
+            Assert.Equal(new[] { "Brick copy #12ab34", "Concrete #808080", "Lorredex - Walls - Outer - Brick - Area #12ab34" }, Materials("House"));
         }
 
         [Fact]
@@ -202,6 +208,7 @@ namespace Lorredex.Revit.Addin.Tests
 
             Assert.Contains("[TaskDialog] error: Glass - Area", output.ToString());
             Assert.Equal(before, Materials("House"));
+            WaitForAction("Materials sync failed: ");
         }
 
         [Fact]
@@ -213,8 +220,10 @@ namespace Lorredex.Revit.Addin.Tests
             string[] created = Materials("House");
             Assert.Contains("Lorredex - Walls - Outer - Brick - Volume #ff0000", created);
 
-            Run("page {'type':'CREATE_QUANTITY_UNIT_MATERIAL','payload':{'id':'u6','name':'Brick','quantityType':'Volume','colorHex':'#0000ff','categoryNames':['Outer','Walls']}}");
+            Run("page {'type':'CREATE_QUANTITY_UNIT_MATERIAL','payload':{'id':'u6','name':'Brick','quantityType':'Volume','colorHex':'#0000ff','categoryNames':['Outer','Walls']}}",
+                "page {'type':'CREATE_QUANTITY_UNIT_MATERIAL','payload':{'id':'u7','name':'Glass','quantityType':'Area','colorHex':'#zzzzzz','categoryNames':[]}}");
             Assert.Equal(created, Materials("House"));
+            WaitForAction("Material creation failed: ");
         }
 
         [Fact]
@@ -253,6 +262,8 @@ namespace Lorredex.Revit.Addin.Tests
             Run("page {'type':'LINK_BUILDING_VARIANT','payload':{'id':'bv1','projectId':'p1'}}",
                 "page {'type':'UPLOAD_BUILDING_VARIANT','payload':{'id':'bv1','putUrl':'http://127.0.0.1:" + FreePort() + "/up','token':'tok'}}");
             Assert.Contains("[TaskDialog] error:", output.ToString());
+            Assert.False((bool)WaitForAction("Upload failed: ")["payload"]["busy"]);
+            Assert.Single(SentTypes(), type => type == "REFRESH");
         }
 
         [Fact]

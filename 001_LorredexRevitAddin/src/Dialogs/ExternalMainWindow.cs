@@ -236,13 +236,14 @@ namespace Lorredex.Revit.Addin.Dialogs
                 }
                 var payloadData = actionPayloadToken.ToObject<SyncQuantityDerivativeSystemsPayload>();
                 // The handler returns at once. The notification is sent from the continuation
-                // after the delegate's task ends.
+                // after the delegate's task ends; a failed task gets a failure notice with its
+                // error.
                 syncQuantityDerivativeSystems(payloadData.Systems).ContinueWith(obj =>
                 {
                     // The state is built after the task, so it reflects the document link at that
                     // moment.
                     var state = CreateDefaultState();
-                    state.notification = new BrowserState.NotificationClass("Materials synced");
+                    state.notification = new BrowserState.NotificationClass(obj.Status == TaskStatus.RanToCompletion ? "Materials synced" : "Materials sync failed: " + obj.Exception?.GetBaseException().Message);
                     UpdateState(state);
                 });
                 return;
@@ -258,7 +259,7 @@ namespace Lorredex.Revit.Addin.Dialogs
                 linkToBuildingVariant(payloadData).ContinueWith(obj =>
                 {
                     BrowserState state = CreateDefaultState();
-                    state.notification = new BrowserState.NotificationClass("Building variant linked");
+                    state.notification = new BrowserState.NotificationClass(obj.Status == TaskStatus.RanToCompletion ? "Building variant linked" : "Building variant link failed: " + obj.Exception?.GetBaseException().Message);
                     UpdateState(state);
                 });
                 return;
@@ -275,7 +276,7 @@ namespace Lorredex.Revit.Addin.Dialogs
                 createMaterial(payloadData).ContinueWith(obj =>
                 {
                     var state = CreateDefaultState();
-                    state.notification = new BrowserState.NotificationClass("Material Created");
+                    state.notification = new BrowserState.NotificationClass(obj.Status == TaskStatus.RanToCompletion ? "Material Created" : "Material creation failed: " + obj.Exception?.GetBaseException().Message);
                     UpdateState(state);
                 });
                 return;
@@ -299,10 +300,14 @@ namespace Lorredex.Revit.Addin.Dialogs
                 {
                     state = CreateDefaultState();
                     state.busy = false;
-                    state.notification = new BrowserState.NotificationClass("Upload complete");
+                    state.notification = new BrowserState.NotificationClass(obj.Status == TaskStatus.RanToCompletion ? "Upload complete" : "Upload failed: " + obj.Exception?.GetBaseException().Message);
                     UpdateState(state);
-                    // Asks the page to refresh two seconds after the completion notice.
-                    Refresh(2);
+                    // Asks the page to refresh two seconds after the completion notice, not after
+                    // a failure notice.
+                    if (obj.Status == TaskStatus.RanToCompletion)
+                    {
+                        Refresh(2);
+                    }
                 });
 
                 

@@ -67,9 +67,8 @@ namespace Lorredex.Revit.Addin.Tasks
                     }
                     TaskDialog.Show("error", message);
                     trans.RollBack();
-                    // Both paths return null, so the awaiting caller cannot tell success from
-                    // failure by the result.
-                    return null;
+                    // Passed on, so the awaiting caller's task fails.
+                    throw;
                 }
             }
             return null;

@@ -49,7 +49,7 @@ namespace Lorredex.Revit.Addin.Tasks
                     }
                     TaskDialog.Show("error", message);
                     trans.RollBack();
-                    return null;
+                    throw;
                 }
             }
             return null;

@@ -64,15 +64,15 @@ namespace Lorredex.Revit.Addin.Tasks
             }
             catch (Exception ex)
             {
-                // Errors from the lookup, the retrieval or the upload all end here; there is no
-                // transaction to roll back.
+                // Errors from the lookup, the retrieval or the upload all end here and are passed
+                // on after the dialog; there is no transaction to roll back.
                 string message = ex.Message;
                 for (Exception exInner = ex.InnerException; exInner != null; exInner = exInner.InnerException)
                 {
                     message += "\n" + exInner.Message;
                 }
                 TaskDialog.Show("error", message);
-                return null;
+                throw;
             }
             return null;
         }

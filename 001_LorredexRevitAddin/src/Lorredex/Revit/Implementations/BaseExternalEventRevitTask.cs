@@ -2,8 +2,8 @@
  * Turns work that must run in Revit's API context into an awaitable call. ExecuteAsync queues the
  * input with a TaskCompletionSource and raises the external event. When Revit later calls the
  * handler's Execute on its own thread, the queue is drained, ExecuteLogic runs for each input in
- * order, and each result completes its caller's task. Subclasses supply only ExecuteLogic and a
- * name.
+ * order, and each result or exception completes its caller's task. Subclasses supply only
+ * ExecuteLogic and a name.
  */
 using Autodesk.Revit.UI;
 using Lorredex.Revit.Models;
@@ -66,8 +66,16 @@ namespace Lorredex.Revit.Implementations
                 // because each run empties the whole queue.
                 while (tasks.TryDequeue(out ExternalEventHandlerTask pending))
                 {
-                    Tout result = task.ExecuteLogic(app, pending.Input);
-                    pending.TaskCompletionSource.SetResult(result);
+                    try
+                    {
+                        Tout result = task.ExecuteLogic(app, pending.Input);
+                        pending.TaskCompletionSource.SetResult(result);
+                    }
+                    catch (Exception ex)
+                    {
+                        // The caller's task fails with the error, and the queue goes on.
+                        pending.TaskCompletionSource.SetException(ex);
+                    }
                 }
             }
 

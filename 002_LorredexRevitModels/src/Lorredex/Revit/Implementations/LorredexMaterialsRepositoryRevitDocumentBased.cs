@@ -102,9 +102,9 @@ namespace Lorredex.Revit.Implementations
                     continue;
                 }
                 RevitDocumentBasedLorredexMaterial material = ReadfromRevitMaterial(element as Material);
-                if (material != null)
+                if (material != null && !matById.ContainsKey(material.Id))
                 {
-                    // Add throws if two materials carry the same stored id.
+                    // A duplicated material carries the same stored id; the first one is kept.
                     matById.Add(material.Id, material);
                 }
             }
