@@ -243,7 +243,7 @@ namespace Lorredex.Revit.Addin.Dialogs
                     // The state is built after the task, so it reflects the document link at that
                     // moment.
                     var state = CreateDefaultState();
-                    state.notification = new BrowserState.NotificationClass(obj.Status == TaskStatus.RanToCompletion ? "Materials synced" : "Materials sync failed: " + obj.Exception?.GetBaseException().Message);
+                    state.notification = CreateTaskNotification(obj, "Materials synced", "Materials sync failed");
                     UpdateState(state);
                 });
                 return;
@@ -259,7 +259,7 @@ namespace Lorredex.Revit.Addin.Dialogs
                 linkToBuildingVariant(payloadData).ContinueWith(obj =>
                 {
                     BrowserState state = CreateDefaultState();
-                    state.notification = new BrowserState.NotificationClass(obj.Status == TaskStatus.RanToCompletion ? "Building variant linked" : "Building variant link failed: " + obj.Exception?.GetBaseException().Message);
+                    state.notification = CreateTaskNotification(obj, "Building variant linked", "Building variant link failed");
                     UpdateState(state);
                 });
                 return;
@@ -276,7 +276,7 @@ namespace Lorredex.Revit.Addin.Dialogs
                 createMaterial(payloadData).ContinueWith(obj =>
                 {
                     var state = CreateDefaultState();
-                    state.notification = new BrowserState.NotificationClass(obj.Status == TaskStatus.RanToCompletion ? "Material Created" : "Material creation failed: " + obj.Exception?.GetBaseException().Message);
+                    state.notification = CreateTaskNotification(obj, "Material Created", "Material creation failed");
                     UpdateState(state);
                 });
                 return;
@@ -300,7 +300,7 @@ namespace Lorredex.Revit.Addin.Dialogs
                 {
                     state = CreateDefaultState();
                     state.busy = false;
-                    state.notification = new BrowserState.NotificationClass(obj.Status == TaskStatus.RanToCompletion ? "Upload complete" : "Upload failed: " + obj.Exception?.GetBaseException().Message);
+                    state.notification = CreateTaskNotification(obj, "Upload complete", "Upload failed");
                     UpdateState(state);
                     // Asks the page to refresh two seconds after the completion notice, not after
                     // a failure notice.
@@ -342,6 +342,17 @@ namespace Lorredex.Revit.Addin.Dialogs
                 linkedProjectId = buildingVariant?.ProjectId,
                 buildingVariantIds = buildingVariant != null ? new List<string> { buildingVariant.Id } : new List<string>()
             };
+        }
+
+        /// <summary>
+        /// The success message when the task ran to completion; otherwise the failure message and
+        /// the task's error.
+        /// </summary>
+        private static BrowserState.NotificationClass CreateTaskNotification(Task task, string successMessage, string failureMessage)
+        {
+            return new BrowserState.NotificationClass(task.Status == TaskStatus.RanToCompletion
+                ? successMessage
+                : failureMessage + ": " + task.Exception?.GetBaseException().Message);
         }
 
         /// <summary>
