@@ -22,7 +22,6 @@ using Lorredex.Revit.Models.ApiModels;
 using Lorredex.Revit.Addin.Commands;
 using Lorredex.Revit.Addin.Dialogs;
 using System.Windows.Controls;
-using UICore = System.Windows.Controls.UserControl;
 using Lorredex.Revit.Addin.Tasks;
 using System.Windows.Threading;
 using Autodesk.Revit.Attributes;
@@ -93,8 +92,6 @@ namespace Lorredex.Revit.Addin
             IServiceCollection services = new ServiceCollection();
             services.AddSingleton<ILogger>(provider =>
             {
-                var constantsProvider = provider.GetRequiredService<IConstantsProvider>();
-
                 return new LoggerFake();
             });
             services.AddSingleton<IConstantsProvider>(provider =>
@@ -164,10 +161,9 @@ namespace Lorredex.Revit.Addin
                 var createMaterialTask = new CreateLorredexMaterialTask(logger, materialsRepository);
 
                 // The delegates, in order: read the active document's linked variant at call time;
-                // link a variant, cast to object because ExecuteAsync takes object; sync quantity
-                // derivative systems; upload, copying Id, PutUrl and Token into the task's own
-                // input type; create one material. Each awaits its task, which completes only
-                // after Revit runs the queued work on its API thread.
+                // link a variant; sync quantity derivative systems; upload, copying Id, PutUrl and
+                // Token into the task's own input type; create one material. Each awaits its task,
+                // which completes only after Revit runs the queued work on its API thread.
                 return new ExternalMainWindow(logger,
                                               revitVersion, 
                                               appVersion,  
@@ -176,10 +172,10 @@ namespace Lorredex.Revit.Addin
                                               iconPath,
                                               splashIconPath,
                                               () => { return modelStore.GetDocumentLinkedBuildingVariant(app.ActiveUIDocument.Document); },
-                                              async (BuildingVariant bv) => { return await linkBuildingVariantTask.ExecuteAsync((object)bv); },
-                                              async (IEnumerable<Models.ApiModels.CompleteQuantityDerivativeSystem> systems) => { return await syncDerivativeSystemsTask.ExecuteAsync(systems); },
-                                              async (Models.ApiModels.UploadBuildingVariantInformation info) => { return await uploadBuildingVariantTask.ExecuteAsync(new UploadBuildingVariantTaskInput() { BuildingVariantId = info.Id, PutUrl = info.PutUrl, Token = info.Token }); },
-                                              async (Models.ApiModels.CreateMaterialPayload info) => { return await createMaterialTask.ExecuteAsync(info); }
+                                              async (BuildingVariant bv) => { return await linkBuildingVariantTask.ExecuteAsync(bv); },
+                                              async (IEnumerable<CompleteQuantityDerivativeSystem> systems) => { return await syncDerivativeSystemsTask.ExecuteAsync(systems); },
+                                              async (UploadBuildingVariantInformation info) => { return await uploadBuildingVariantTask.ExecuteAsync(new UploadBuildingVariantTaskInput() { BuildingVariantId = info.Id, PutUrl = info.PutUrl, Token = info.Token }); },
+                                              async (CreateMaterialPayload info) => { return await createMaterialTask.ExecuteAsync(info); }
                                               );  
 
             });
@@ -204,7 +200,7 @@ namespace Lorredex.Revit.Addin
             // Add new ribbon panel
             RibbonPanel ribbonPanel = app.CreateRibbonPanel("Lorredex");
 
-            PushButton pushButton = ribbonPanel.AddItem(buttonData) as PushButton;
+            ribbonPanel.AddItem(buttonData);
         }
 
         private void BindEvents(UIControlledApplication app)

@@ -4,10 +4,6 @@ using System.Windows.Interop;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 
-#if NETFULL
-#else
-#endif
-
 namespace Lorredex.Revit.Addin
 {
     public class Startup : IExternalApplication

@@ -14,7 +14,7 @@ using Newtonsoft.Json;
 
 namespace Lorredex.Revit.Addin.Tasks
 {
-    internal class CreateLorredexMaterialTask : BaseExternalEventRevitTask<Models.ApiModels.CreateMaterialPayload, object>
+    internal class CreateLorredexMaterialTask : BaseExternalEventRevitTask<CreateMaterialPayload, object>
     {
         private readonly ILogger logger;
         private readonly ILorredexMaterialsRepository materialsRepository;

@@ -11,7 +11,7 @@ using Lorredex.Revit.Implementations;
 
 namespace Lorredex.Revit.Addin.Tasks
 {
-    internal class LinkDocumentToBuildingVariantTask : BaseExternalEventRevitTask<Models.ApiModels.BuildingVariant, object>
+    internal class LinkDocumentToBuildingVariantTask : BaseExternalEventRevitTask<BuildingVariant, object>
     {
         private readonly ILogger logger;
         private readonly IModelStore modelStore;
