@@ -238,12 +238,12 @@ namespace Lorredex.Revit.Addin.Dialogs
                 // The handler returns at once. The notification is sent from the continuation
                 // after the delegate's task ends; a failed task gets a failure notice with its
                 // error.
-                syncQuantityDerivativeSystems(payloadData.Systems).ContinueWith(obj =>
+                syncQuantityDerivativeSystems(payloadData.Systems).ContinueWith(task =>
                 {
                     // The state is built after the task, so it reflects the document link at that
                     // moment.
                     var state = CreateDefaultState();
-                    state.notification = CreateTaskNotification(obj, "Materials synced", "Materials sync failed");
+                    state.notification = CreateTaskNotification(task, "Materials synced", "Materials sync failed");
                     UpdateState(state);
                 });
                 return;
@@ -256,10 +256,10 @@ namespace Lorredex.Revit.Addin.Dialogs
                 }
                 // The payload is itself a BuildingVariant and goes straight to the link delegate.
                 var payloadData = actionPayloadToken.ToObject<LinkBuildingVariantPayload>();
-                linkToBuildingVariant(payloadData).ContinueWith(obj =>
+                linkToBuildingVariant(payloadData).ContinueWith(task =>
                 {
                     BrowserState state = CreateDefaultState();
-                    state.notification = CreateTaskNotification(obj, "Building variant linked", "Building variant link failed");
+                    state.notification = CreateTaskNotification(task, "Building variant linked", "Building variant link failed");
                     UpdateState(state);
                 });
                 return;
@@ -273,10 +273,10 @@ namespace Lorredex.Revit.Addin.Dialogs
                     throw new Exception("Action payload not given");
                 }
                 var payloadData = actionPayloadToken.ToObject<CreateMaterialPayload>();
-                createMaterial(payloadData).ContinueWith(obj =>
+                createMaterial(payloadData).ContinueWith(task =>
                 {
                     var state = CreateDefaultState();
-                    state.notification = CreateTaskNotification(obj, "Material Created", "Material creation failed");
+                    state.notification = CreateTaskNotification(task, "Material Created", "Material creation failed");
                     UpdateState(state);
                 });
                 return;
@@ -296,15 +296,15 @@ namespace Lorredex.Revit.Addin.Dialogs
                 BrowserState state = CreateDefaultState();
                 state.busy = true;
                 UpdateState(state);
-                uploadBuildingVariant(payloadData).ContinueWith(obj =>
+                uploadBuildingVariant(payloadData).ContinueWith(task =>
                 {
                     state = CreateDefaultState();
                     state.busy = false;
-                    state.notification = CreateTaskNotification(obj, "Upload complete", "Upload failed");
+                    state.notification = CreateTaskNotification(task, "Upload complete", "Upload failed");
                     UpdateState(state);
                     // Asks the page to refresh two seconds after the completion notice, not after
                     // a failure notice.
-                    if (obj.Status == TaskStatus.RanToCompletion)
+                    if (task.Status == TaskStatus.RanToCompletion)
                     {
                         Refresh(2);
                     }
